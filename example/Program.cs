@@ -15,7 +15,7 @@ public static class Program
     public static readonly Color MapColor = new Color(0.2f, 0.8f, 0.4f);
     public static readonly string[] Slots = { "right hand", "left hand", "right back", "left back" };
     private static readonly string[] SlotFields = { "m_rightItem", "m_leftItem", "m_rightBackItem", "m_leftBackItem" };
-    private static readonly AccessTools.FieldRef<MeleeWeaponTrail, Color[]> TrailColors =
+    public static readonly AccessTools.FieldRef<MeleeWeaponTrail, Color[]> TrailColors =
         AccessTools.FieldRefAccess<MeleeWeaponTrail, Color[]>("_colors");
 
     public static void Main(string[] args)

@@ -217,8 +217,8 @@ public class RainbowGearTests
 
     private static Material MaterialOf(GameObject item) => item.GetComponentsInChildren<ParticleSystemRenderer>(true)[0].material;
 
-    private static Color[] TrailOf(GameObject item) => HarmonyLib.AccessTools.FieldRefAccess<MeleeWeaponTrail, Color[]>("_colors")(
-        item.GetComponentsInChildren<MeleeWeaponTrail>(true)[0]);
+    private static Color[] TrailOf(GameObject item) =>
+        Program.TrailColors(item.GetComponentsInChildren<MeleeWeaponTrail>(true)[0]);
 
     private static void AssertColor(Color expected, Color actual)
     {
