@@ -137,7 +137,7 @@ namespace RainbowGear
                 new ConfigDescription("0 = white, 1 = vivid rainbow.", new AcceptableValueRange<float>(0f, 1f)));
             _mapRed = Config.Bind("2 - Rainbow", "MapRed", 0.08f, new ConfigDescription(
                 "Approximate red content of the glow's emission map, used for luminance normalisation.", new AcceptableValueRange<float>(0f, 1f)));
-            _mapGreen = Config.Bind("2 - Rainbow", "MapGreen", 1.1f, new ConfigDescription(
+            _mapGreen = Config.Bind("2 - Rainbow", "MapGreen", 1f, new ConfigDescription(
                 "Approximate green content of the emission map.", new AcceptableValueRange<float>(0f, 1f)));
             _mapBlue = Config.Bind("2 - Rainbow", "MapBlue", 0.12f, new ConfigDescription(
                 "Approximate blue content of the emission map.", new AcceptableValueRange<float>(0f, 1f)));

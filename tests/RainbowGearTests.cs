@@ -150,7 +150,6 @@ public class RainbowGearTests
         Program.Frame(loader, 0.5f);
 
         AssertColor(Emission(Rainbow, Color.white, 1f), MaterialOf(noMap).GetColor("_EmissionColor"));
-        // MapGreen's default of 1.1 is kept inside its range of 0 to 1.
         AssertColor(Emission(Rainbow, new Color(0.08f, 1f, 0.12f), 1f), MaterialOf(black).GetColor("_EmissionColor"));
         AssertColor(Emission(Rainbow, SampledMap, 1f), MaterialOf(green).GetColor("_EmissionColor"));
         Assert.Contains("material 'no map glow' has no _EmissionMap", _log.ToString());
